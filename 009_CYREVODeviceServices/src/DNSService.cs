@@ -28,6 +28,26 @@ namespace CYREVODeviceServices
         private bool _firstTime;
         private CYREVOConfiguration _cyrevoConfiguration;
 
+        /// <summary>
+        /// Takes the ports from the configuration; the instance names carry the machine name, so
+        /// two PCs on one network don't clash.
+        /// </summary>
+        public DNSService(CYREVOConfiguration configuration)
+        {
+            _cyrevoConfiguration = configuration;
+            _logger = configuration.AppLogger;
+            _xmlRpcPort = configuration.XmlRpcServerPort;
+            _xferPort = configuration.TCPPort;
+            _xmlRpcName = string.Format("{0}-XmlRpc", Environment.MachineName);
+            _xferName = string.Format("{0}-Xfer", Environment.MachineName);
+            _xmlRpcServiceType = "_cyrevo._tcp";
+            _cyrevoPublishList = _cyrevoPublishList ?? new List<CYREVOPublishService>();
+            _service = new DNSSDService();
+            _eventManager = new DNSSDEventManager();
+            _eventManager.ServiceRegistered += ServiceRegistered;
+            _firstTime = true;
+        }
+
         public void ServiceRegistered(DNSSDService service, DNSSDFlags flags, string name, string regType, string domain)
         {
             if (_logger != null)
