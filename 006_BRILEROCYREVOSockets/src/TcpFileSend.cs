@@ -201,7 +201,7 @@ namespace BRILERO.CYREVOSockets
                     sendFile = new SendFile(fqFilename, Convert.ToInt64(txMessage[1]));
 
                     //Open the file
-                    if ((openFileStatus = sendFile.OpenFile()) == CYREVOErrorCode.NO_ERR)
+                    if ((openFileStatus = sendFile.OpenFile()) == CYREVOErrorCode.FileOk)
                     {
                         response.Add("OK");
                         response.Add(txMessage[0]); //filename only
