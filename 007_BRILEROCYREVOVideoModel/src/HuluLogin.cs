@@ -55,7 +55,7 @@ namespace BRILERO.CYREVOVideoModel
             {
                 if (logOnSite.IsValid() && logOnSite.SiteKey == "hulukey")
                 {
-                    autoLoginResult = Login(logOnSite.UserId, logOnSite.Password) ? AutoLoginResult.LoginSuccessful : AutoLoginResult.LoginFailed;
+                    autoLoginResult = Login(logOnSite.UserId, logOnSite.Password) ? AutoLoginResult.LogInSucceeded : AutoLoginResult.LoginFailed;
                     
                 }
             }
