@@ -13,10 +13,11 @@ namespace BRILERO.CYREVOUtilities
         /// </summary>
         public string SerializeObject()
         {
-            using (StringWriter writer = new StringWriter())
+            // Serialized to bytes, so the XML declaration names the encoding the bytes are in.
+            using (MemoryStream stream = new MemoryStream())
             {
-                new XmlSerializer(typeof(T)).Serialize(writer, this);
-                return Convert.ToBase64String(Encoding.UTF8.GetBytes(writer.ToString()));
+                new XmlSerializer(typeof(T)).Serialize(stream, this);
+                return Convert.ToBase64String(stream.ToArray());
             }
         }
 
