@@ -60,6 +60,7 @@ namespace CookComputing.XmlRpc
     /// <summary>
     /// A fault response: thrown by a proxy that receives one, and turned into one by a listener.
     /// </summary>
+    [Serializable]
     public class XmlRpcFaultException : Exception
     {
         public XmlRpcFaultException(int faultCode, string faultString)
