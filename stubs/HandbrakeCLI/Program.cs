@@ -1,0 +1,38 @@
+// Stand-in for HandBrakeCLI.exe: reads -i, -o, -X and -q or -b and hands the transcode to Debian's ffmpeg.
+using System;
+using System.Diagnostics;
+
+namespace HandbrakeCLI
+{
+    internal static class Program
+    {
+        /// <summary>
+        /// Transcodes -i to -o, at most -X wide, at quality -q or video bit rate -b (kbps); returns ffmpeg's exit code.
+        /// </summary>
+        private static int Main(string[] args)
+        {
+            string input = null, output = null, maxWidth = "720", rate = "-crf 20";
+            for (int i = 0; i + 1 < args.Length; i++)
+            {
+                switch (args[i])
+                {
+                    case "-i": input = args[++i]; break;
+                    case "-o": output = args[++i]; break;
+                    case "-X": maxWidth = args[++i]; break;
+                    case "-q": rate = "-crf " + args[++i]; break;
+                    case "-b": rate = "-b:v " + args[++i] + "k"; break;
+                }
+            }
+            if (input == null || output == null)
+            {
+                Console.Error.WriteLine("HandbrakeCLI: -i and -o are required");
+                return 1;
+            }
+            var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", String.Format(
+                "-nostdin -loglevel error -y -i \"{0}\" -vf \"scale='trunc(min(iw,{1})/2)*2':-2\" -c:v libx264 {2} -f mp4 \"{3}\"",
+                input, maxWidth, rate, output)) { UseShellExecute = false });
+            ffmpeg.WaitForExit();
+            return ffmpeg.ExitCode;
+        }
+    }
+}
