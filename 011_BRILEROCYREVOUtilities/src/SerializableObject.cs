@@ -23,7 +23,8 @@ namespace BRILERO.CYREVOUtilities
 
         public T DeserializeObject(string text)
         {
-            return ReadXml(new MemoryStream(Convert.FromBase64String(text)));
+            // Read as text: the XML was written through a StringWriter and declares utf-16 over UTF-8 bytes.
+            return (T)new XmlSerializer(typeof(T)).Deserialize(new StringReader(Encoding.UTF8.GetString(Convert.FromBase64String(text))));
         }
 
         protected static T ReadXml(Stream stream)
