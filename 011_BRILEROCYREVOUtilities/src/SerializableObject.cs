@@ -1,7 +1,6 @@
 // The text form of settings objects that travel as one command-line argument: their XML in Base64.
 using System;
 using System.IO;
-using System.Text;
 using System.Xml.Serialization;
 
 namespace BRILERO.CYREVOUtilities
@@ -23,8 +22,7 @@ namespace BRILERO.CYREVOUtilities
 
         public T DeserializeObject(string text)
         {
-            // Read as text: the XML was written through a StringWriter and declares utf-16 over UTF-8 bytes.
-            return (T)new XmlSerializer(typeof(T)).Deserialize(new StringReader(Encoding.UTF8.GetString(Convert.FromBase64String(text))));
+            return ReadXml(new MemoryStream(Convert.FromBase64String(text)));
         }
 
         protected static T ReadXml(Stream stream)
