@@ -1,7 +1,6 @@
 // The text form of settings objects that travel as one command-line argument: their XML in Base64.
 using System;
 using System.IO;
-using System.Text;
 using System.Xml.Serialization;
 
 namespace BRILERO.CYREVOUtilities
