@@ -68,7 +68,7 @@ public class CloudServerTests : IDisposable
     [Fact]
     public void TokenFetchGivesTheAccountsToken()
     {
-        Assert.Equal("tok-bob", _cloud.TokenFetch("5678", _url));
+        Assert.Equal("tok-1001", _cloud.TokenFetch("5678", _url));
     }
 
     [Fact]
@@ -129,7 +129,7 @@ public class CloudServerTests : IDisposable
     [Fact]
     public void WrongTokenOrAccessCodeGivesAFault()
     {
-        CYREVOAuth wrong = new CYREVOAuth("alice", "tok-bob", "device-1");
+        CYREVOAuth wrong = new CYREVOAuth("alice", "tok-1001", "device-1");
         Assert.Equal(4, Assert.Throws<XmlRpcFaultException>(() => _cloud.GetVersion(wrong, _url)).FaultCode);
         Assert.Equal(4, Assert.Throws<XmlRpcFaultException>(() => _cloud.GetNextVideo(wrong, new List<string>(), _url)).FaultCode);
         Assert.Equal(3, Assert.Throws<XmlRpcFaultException>(() => _cloud.TokenFetch("0000", _url)).FaultCode);

@@ -85,9 +85,13 @@ namespace BRILERO.CYREVOUtilities
             Directory.CreateDirectory(CYREVOVideoDirectoryCurrentUser);
         }
 
+        /// <summary>
+        /// The key's value; a missing or empty key gives the default.
+        /// </summary>
         private static string Setting(string key, string defaultValue)
         {
-            return ConfigurationManager.AppSettings[key] ?? defaultValue;
+            string value = ConfigurationManager.AppSettings[key];
+            return string.IsNullOrEmpty(value) ? defaultValue : value;
         }
     }
 }
