@@ -73,6 +73,8 @@ namespace CloudServer
 
         public void Stop()
         {
+            // Stop ends IsListening (Mono's Close alone leaves it true), so Run's loop ends.
+            _listener.Stop();
             _listener.Close();
         }
 
