@@ -1,4 +1,4 @@
-// Issue 4: the cloud client's jobs (CYREVOCloudServer) and the queue items it gives, against the CloudServer stand-in on a free loopback port.
+// The cloud client's jobs (CYREVOCloudServer) and the queue items it gives, against the CloudServer stand-in on a free loopback port.
 using System;
 using System.Collections.Generic;
 using System.IO;

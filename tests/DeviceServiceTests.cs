@@ -1,4 +1,4 @@
-// Issue 5: the transfer service's jobs through DeviceService.OnStart, each service in an AppDomain of its own with its own .config, against the CloudServer stand-in on free loopback ports.
+// The transfer service's jobs through DeviceService.OnStart, each service in an AppDomain of its own with its own .config, against the CloudServer stand-in on free loopback ports.
 using System;
 using System.Collections.Generic;
 using System.IO;
