@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using BRILERO.CYREVOServerInterface;
 using BRILERO.CYREVOVideoModel;
@@ -15,7 +13,7 @@ using Xunit;
 public class CloudServerTests : IDisposable
 {
     private readonly CloudServerService _server;
-    private readonly string _url = FreePrefix();
+    private readonly string _url = string.Format("http://127.0.0.1:{0}/xmlrpc/", DeviceServiceTests.FreePort());
     private readonly CYREVOCloudServer _cloud = new CYREVOCloudServer();
     private readonly CYREVOAuth _alice = new CYREVOAuth("alice", "tok-alice", "device-1");
 
@@ -28,18 +26,6 @@ public class CloudServerTests : IDisposable
     public void Dispose()
     {
         _server.Stop();
-    }
-
-    /// <summary>
-    /// An http prefix on a loopback port that was free a moment ago.
-    /// </summary>
-    internal static string FreePrefix()
-    {
-        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return string.Format("http://127.0.0.1:{0}/xmlrpc/", port);
     }
 
     private IVideoQueueItem Next(string uuid)

@@ -129,7 +129,10 @@ public class DeviceServiceTests : IClassFixture<DeviceServiceTests.Fixture>
         _device.Url = string.Format("http://127.0.0.1:{0}/xmlrpc/", fixture.Running.XmlRpcPort);
     }
 
-    private static int FreePort()
+    /// <summary>
+    /// A loopback port that was free a moment ago.
+    /// </summary>
+    internal static int FreePort()
     {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
