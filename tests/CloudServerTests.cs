@@ -62,8 +62,10 @@ public class CloudServerTests : IDisposable
     {
         _cloud.AddVideosToQueueNoSubscriptionSupport(_alice, new[] { "M00001", "E00001" }, _url);
         _cloud.AddSubscriptionsToQueue(_alice, new[] { new Subscription { number = 7, last = "E00001", showUUID = "S00293" } }, _url);
+        // A call to another server just before does not redirect the queue request.
+        Assert.ThrowsAny<Exception>(() => _cloud.TokenFetch("5678", string.Format("http://127.0.0.1:{0}/xmlrpc/", DeviceServiceTests.FreePort())));
 
-        UserQueueItems queue = _cloud.GetUserVideoQueue(_alice);
+        UserQueueItems queue = _cloud.GetUserVideoQueue(_alice, _url);
 
         Assert.Equal(new[] { "M00001", "E00001" }, queue.UUID);
         Assert.Equal(new[] { "4 /S00293", "7 E00001/S00293" }, queue.subscriptions.Select(s => s.number + " " + s.last + "/" + s.showUUID));

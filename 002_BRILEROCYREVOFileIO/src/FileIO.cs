@@ -89,7 +89,8 @@ namespace BRILERO.CYREVOFileIO
                 fileStream.Seek(offset, SeekOrigin.Begin);
                 fileStream.Read(byteXML, 0, (int)metadataLength);
 
-                string xmlString = Encoding.ASCII.GetString(byteXML);
+                // Read with the same ISO-8859-1 code page that AppendMetadatToFile writes.
+                string xmlString = Encoding.GetEncoding(28591).GetString(byteXML);
 
                 return xmlString;
             }

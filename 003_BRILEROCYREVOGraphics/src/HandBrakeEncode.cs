@@ -135,7 +135,7 @@ namespace BRILERO.CYREVOGraphics
             }
 
             // Builds a crop of the form "--crop 0:0:leftx:0", e.g. leftx 40 gives "--crop
-            // 0:0:40:0"; the result is not placed in either command line.
+            // 0:0:40:0"; it follows the encoding options in both command lines.
             StringBuilder sbCrop = new StringBuilder();
             sbCrop.Append("--crop ");
             sbCrop.Append("0:0:");
@@ -149,17 +149,17 @@ namespace BRILERO.CYREVOGraphics
             {
                 CommandLine = String.Format
                (" -i \"{0}\" -t 1 -c 1 -o \"{1}\"  -f mp4 --loose-anamorphic " +
-               "-e ffmpeg -X 720 {2} -a 1 -E faac -6 dpl2 -R Auto -B 160 -D 0.0 " +
+               "-e ffmpeg -X 720 {2} {3} -a 1 -E faac -6 dpl2 -R Auto -B 160 -D 0.0 " +
                "-x ref=2:bframes=2:subq=6:mixed-refs=0:weightb=0:8x8dct=0:trellis=0" +
-               " --verbose=1", inputFile, outputFile,encodingOptions);
+               " --verbose=1", inputFile, outputFile,encodingOptions, sbCrop);
             }
             else
             {
                 CommandLine = String.Format
                 (" -i \"{0}\" -t 1 -c 1 -o \"{1}\"  -f mp4 --loose-anamorphic " +
-               " -e ffmpeg -X 720 {2} -a 1 -E faac -6 dpl2 -R Auto -B 160 -D 0.0 " +
+               " -e ffmpeg -X 720 {2} {3} -a 1 -E faac -6 dpl2 -R Auto -B 160 -D 0.0 " +
                "-x ref=2:bframes=2:subq=6:mixed-refs=0:weightb=0:8x8dct=0:trellis=0" +
-               " --verbose=1", inputFile, outputFile, encodingOptions);
+               " --verbose=1", inputFile, outputFile, encodingOptions, sbCrop);
             }
 
             return CommandLine;
@@ -183,8 +183,8 @@ namespace BRILERO.CYREVOGraphics
 
             try
             {
-                // Set before any check, so it stays true if the executable is missing or start
-                // fails.
+                // Set before any check; the catch below clears it if the executable is missing or
+                // start fails.
                 IsEncoding = true;
 
                 #region Setup the Start Info
@@ -211,6 +211,11 @@ namespace BRILERO.CYREVOGraphics
 
 
                 #region Setup our process.
+                // The previous encode's process, if any, is released before it is replaced.
+                if (HbProcess != null)
+                {
+                    HbProcess.Dispose();
+                }
                HbProcess = new Process
                 {
                     StartInfo = StartInfo,
@@ -226,13 +231,19 @@ namespace BRILERO.CYREVOGraphics
                 processHandle = HbProcess.Handle;
                 if (processId != -1)
                 {
-                    // Exited only fires when EnableRaisingEvents is true; it is subscribed after
-                    // Start, so a very quick exit may be seen only when Exited is wired.
-                    HbProcess.EnableRaisingEvents = true;
+                    // Exited only fires when EnableRaisingEvents is true; it is wired first, so
+                    // a very quick exit is still reported.
                     HbProcess.Exited += new EventHandler(HbProcessExited);
-                    // Raising the priority can throw for a process that has already ended, which
-                    // lands in the catch below.
-                    HbProcess.PriorityClass = ProcessPriorityClass.High;
+                    HbProcess.EnableRaisingEvents = true;
+                    // Raising the priority can throw for a process that has already ended or
+                    // without the right to do so; the encode goes on and Exited reports it.
+                    try
+                    {
+                        HbProcess.PriorityClass = ProcessPriorityClass.High;
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
 
                 if (EncodeStarted
@@ -248,6 +259,7 @@ namespace BRILERO.CYREVOGraphics
             catch(Exception exc)
             {
                 _appLogger.Error("HandBrakeEncode.Start()", exc);
+                IsEncoding = false;
 
                 // Failures go to EncodeCompleted subscribers; with none attached the exception is
                 // rethrown to the caller.
@@ -284,19 +296,21 @@ namespace BRILERO.CYREVOGraphics
             {
                 if (HbProcess != null && !HbProcess.HasExited)
                 {
+                    // Unwired first, so the killed process's exit is not reported a second time.
+                    HbProcess.Exited -= new EventHandler(HbProcessExited);
                     HbProcess.Kill();
                 }
             }
             catch (Exception)
             {
             }
-            // A null exception reports success, so a manual stop looks like a successful encode to
-            // listeners.
+            IsEncoding = false;
+            // A manual stop (null exception) reports an aborted, unsuccessful encode.
             if (exc == null)
             {
                 if (EncodeCompleted != null)
                 {
-                    EncodeCompleted(this, new HandbrakeEncodeCompletedEventArgs(true, null, string.Empty));
+                    EncodeCompleted(this, new HandbrakeEncodeCompletedEventArgs(false, null, "The encode was stopped."));
 
                 }
             }
@@ -315,11 +329,19 @@ namespace BRILERO.CYREVOGraphics
         private void HbProcessExited(Object sender, EventArgs e)
         {
             // This runs on a thread-pool thread, so EncodeCompleted handlers are raised off the
-            // caller's thread.
+            // caller's thread. A non-zero exit code reports a failed encode.
             IsEncoding = false;
+            int exitCode = ((Process)sender).ExitCode;
             if (EncodeCompleted != null)
             {
-                EncodeCompleted(this, new HandbrakeEncodeCompletedEventArgs(true, null, string.Empty));
+                if (exitCode == 0)
+                {
+                    EncodeCompleted(this, new HandbrakeEncodeCompletedEventArgs(true, null, string.Empty));
+                }
+                else
+                {
+                    EncodeCompleted(this, new HandbrakeEncodeCompletedEventArgs(false, new Exception(String.Format("HandBrakeCLI exited with code {0}", exitCode)), "HandBrakeEncode.HbProcessExited()"));
+                }
             }
         }
 

@@ -209,7 +209,8 @@ namespace BRILERO.CYREVOGraphics
         private int scan_left(int x, int y, int width, int height, bool[,] map, ref int b_row_count)
         {
             int errors = 0;
-            int deltax = 0;
+            // 1 when the scan reaches column 0, also when x is already 0 and the loop never runs.
+            int deltax = 1;
             int xv;
             int res = 0;
 
@@ -218,9 +219,9 @@ namespace BRILERO.CYREVOGraphics
             for (i = x - 1; i >= 0; i--)
             {
                 // Clamps the scanned height so y + j stays inside the map.
-                if (y + b_row_count >= height)
+                if (y + b_row_count > height)
                 {
-                    b_row_count = height - y - 1;
+                    b_row_count = height - y;
                 }
 
                 deltax = 1;
@@ -272,7 +273,9 @@ namespace BRILERO.CYREVOGraphics
         private int scan_down(int x, int y, int width, int height, bool[,] map)
         {
             int errors = 0;
-            int deltay = 0;
+            // 1 when the scan reaches the last row, also when y is already past it and the loop
+            // never runs.
+            int deltay = 1;
 
             //scan down
             int i;
@@ -301,7 +304,9 @@ namespace BRILERO.CYREVOGraphics
         private int scan_right(int x, int y, int width, int height, bool[,] map, ref int b_row_count)
         {
             int errors = 0;
-            int deltax = 0;
+            // 1 when the scan reaches the last column, also when x is already there and the loop
+            // never runs.
+            int deltax = 1;
             int xv;
             int res = 0;
 
@@ -309,9 +314,9 @@ namespace BRILERO.CYREVOGraphics
                 int i;
                 for (i = x + 1; i < width; i++)
                 {
-                    if (y + b_row_count >= height)
+                    if (y + b_row_count > height)
                     {
-                        b_row_count = height - y - 1;
+                        b_row_count = height - y;
                     }
                     deltax = 1;
                     res = 0;

@@ -20,6 +20,7 @@ namespace BRILERO.CYREVOGraphics
             Graphics gfxWindow = Graphics.FromImage(window);
             // Copies size pixels from screenPt on the desktop to the bitmap origin.
             gfxWindow.CopyFromScreen(screenPt.X, screenPt.Y, 0, 0, size, CopyPixelOperation.SourceCopy);
+            gfxWindow.Dispose();
 
             return window;
         }

@@ -8,7 +8,7 @@ namespace BRILERO.CYREVOScreenRecorder3 {
     internal class ProgramEntry {
         /// <summary>
         /// Expects serialized recorder parameters in args[0]; without it the exception is logged
-        /// and 0 is returned.
+        /// and -1 is returned.
         /// </summary>
         private static int Main(string[] args) {
             var parameters = new ScreenRecorderParameters();
@@ -32,10 +32,10 @@ namespace BRILERO.CYREVOScreenRecorder3 {
                 if (logger != null) {
                     logger.Error("BRILERO.CYREVOScreenRecorder -ProgramEntry.Main - Exception", ex);
                 }
+                exitCode = -1;
             }
 
-            // Returns the recorder's exit code; any exception before Record returns leaves it at
-            // 0.
+            // Returns the recorder's exit code; any exception before Record returns gives -1.
             return exitCode;
         }
     }

@@ -15,12 +15,14 @@ namespace BRILERO.CYREVOScreenRecorder3 {
         private int _recordDurationInSeconds;
         private readonly IDDTLogger _appLogger;
         private Capturer _capturer;
-        private bool _running;
+        private volatile bool _running;
         /// <summary>
         /// Written by both the recording thread and the pipe read callback; -2 set by a Cancel
-        /// command selects the Cancel result after the wait loop.
+        /// command selects the Cancel result after the wait loop. The callback sets it under
+        /// _sync and only while recording runs, so it cannot change once the loop has ended.
         /// </summary>
         private int _exitCode;
+        private readonly object _sync = new object();
         private Exception _exception;
         private int _maxSegmentDurationInSeconds = 540;
         private ScreenRecorderParameters _recorderParamerters;
@@ -85,7 +87,9 @@ namespace BRILERO.CYREVOScreenRecorder3 {
                     // Elapsed time is measured from before the pipe and audio setup, so that setup
                     // counts against the duration.
                     if ((DateTime.Now - startTime).TotalSeconds >= _recordDurationInSeconds) {
-                        _running = false;
+                        lock (_sync) {
+                            _running = false;
+                        }
                     }
                 }
                 // Stopping the capturer happens before reporting, so the output file is finalized
@@ -231,8 +235,10 @@ namespace BRILERO.CYREVOScreenRecorder3 {
             catch (Exception ex) {
                 _appLogger.Error("RecordVideo() - ERROR", ex);
                 _exception = ex;
-                _exitCode = -1;
-                _running = false;
+                lock (_sync) {
+                    _exitCode = -1;
+                    _running = false;
+                }
             }
         }
 
@@ -288,13 +294,15 @@ namespace BRILERO.CYREVOScreenRecorder3 {
                 info.MyStream.EndRead(ar);
                 // A byte that is neither Cancel nor Stop is ignored and recording continues.
                 var action = (ScreenRecorderCommands)info.ByteArray[0];
-                if (action == ScreenRecorderCommands.Cancel) {
-                    _appLogger.Info("ScreenRecorder - Recording Cancelled");
-                    _exitCode = -2;
-                    _running = false;
-                } else if (action == ScreenRecorderCommands.Stop) {
-                    _appLogger.Info("ScreenRecorder - Recording Stopped: End of video detected/Video location changed");
-                    _running = false;
+                lock (_sync) {
+                    if (action == ScreenRecorderCommands.Cancel && _running) {
+                        _appLogger.Info("ScreenRecorder - Recording Cancelled");
+                        _exitCode = -2;
+                        _running = false;
+                    } else if (action == ScreenRecorderCommands.Stop) {
+                        _appLogger.Info("ScreenRecorder - Recording Stopped: End of video detected/Video location changed");
+                        _running = false;
+                    }
                 }
             }
             catch (Exception ex) {

@@ -92,11 +92,10 @@ namespace BRILERO.CYREVOVideoModel
             server.CYREVO1_QueuePut(credentials, uuids, subs);
         }
 
-        public UserQueueItems GetUserVideoQueue(CYREVOAuth credentials)
+        public UserQueueItems GetUserVideoQueue(CYREVOAuth credentials, string serverURI)
         {
-            // Requires an earlier call to have created the proxy. It uses whatever Url that call
-            // last set.
-            object[] response = _server.CYREVO1_QueueGet(credentials);
+            ITVAAuthServer server = GetInstance(serverURI);
+            object[] response = server.CYREVO1_QueueGet(credentials);
             UserQueueItems userQueueItems = CYREVODeserializeCloudResponse.DeserialiseUserQueue(response);
             return userQueueItems;
         }

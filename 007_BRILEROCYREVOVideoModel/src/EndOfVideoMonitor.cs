@@ -92,6 +92,7 @@ namespace BRILERO.CYREVOVideoModel
 
                     // create an in memory copy of the image so it can be manipulated
                     Bitmap newImage = new Bitmap(capturedImage);
+                    capturedImage.Dispose();
 
                     // The first pass only stores a baseline. The earliest possible detection is
                     // the second pass, so a 30 second start delay gives 40 seconds.
@@ -110,6 +111,7 @@ namespace BRILERO.CYREVOVideoModel
                         else
                         {
                             // shift to bitmap 1
+                            _bitmapPrevious.Dispose();
                             _bitmapPrevious = _bitmapCurrent;
                             _bitmapCurrent = newImage;
                         }

@@ -64,14 +64,17 @@ namespace BRILERO.CYREVOVideoModel
             try
             {
                 // Deleting first lets Move succeed when the target already exists. File.Delete
-                // does not throw for a missing file. The move runs even when the encode reported
-                // failure, and the source is then deleted unless keepWmvFile is set.
-                System.IO.File.Delete(outputFileName);
-                System.IO.File.Move(tempPath, outputFileName);
-
-                if (!keepWmvFile)
+                // does not throw for a missing file. Only a successful encode is moved in, and the
+                // source is then deleted unless keepWmvFile is set; after a failure both stay.
+                if (_success)
                 {
-                    System.IO.File.Delete(fileName);
+                    System.IO.File.Delete(outputFileName);
+                    System.IO.File.Move(tempPath, outputFileName);
+
+                    if (!keepWmvFile)
+                    {
+                        System.IO.File.Delete(fileName);
+                    }
                 }
             }
             catch (Exception e)
@@ -80,8 +83,8 @@ namespace BRILERO.CYREVOVideoModel
                 _exception = e;
             }
 
-            // An exception reported by the encoder is rethrown here. If the move also fails, the
-            // move's exception replaces it.
+            // An exception reported by the encoder, or one from the move after a successful
+            // encode, is rethrown here.
             if (_exception != null)
             {
                 throw _exception;

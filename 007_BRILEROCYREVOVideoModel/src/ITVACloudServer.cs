@@ -6,8 +6,7 @@ using BRILERO.CYREVOServerInterface;
 namespace BRILERO.CYREVOVideoModel
 {
     /// <summary>
-    /// The methods take the server URI per call instead of storing it. GetUserVideoQueue is the
-    /// only one without a URI.
+    /// The methods take the server URI per call instead of storing it.
     /// </summary>
     public interface ITVACloudServer
     {
@@ -17,7 +16,7 @@ namespace BRILERO.CYREVOVideoModel
         string TokenFetch(string accessCode, string serverURI);
         void AddVideosToQueueNoSubscriptionSupport(CYREVOAuth credentials, string[] uuid, string serverURI);
         void AddSubscriptionsToQueue(CYREVOAuth credentials, Subscription[] subcriptions, string serverURI); 
-        UserQueueItems GetUserVideoQueue(CYREVOAuth credentials);
+        UserQueueItems GetUserVideoQueue(CYREVOAuth credentials, string serverURI);
         /// <summary>
         /// Returns string fields; the version among them is compared with
         /// ApplicationUpdate.VersionCompare.

@@ -147,9 +147,11 @@ namespace BRILERO.CYREVOVideoModel
                     wrNetflixLoginPage.ContentLength = data.Length;
                     wrNetflixLoginPage.Headers.Add("Cache-Control: no-cache");
 
-                    Stream newStream = wrNetflixLoginPage.GetRequestStream();
-                    newStream.Write(data, 0, data.Length);
-                    newStream.Close();
+                    using (Stream newStream = wrNetflixLoginPage.GetRequestStream())
+                    {
+                        newStream.Write(data, 0, data.Length);
+                        newStream.Close();
+                    }
 
                     using (HttpWebResponse webResponse = wrNetflixLoginPage.GetResponse() as HttpWebResponse)
                     {

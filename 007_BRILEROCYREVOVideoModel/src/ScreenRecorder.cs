@@ -191,24 +191,33 @@ namespace BRILERO.CYREVOVideoModel
                     }
                     else if (waitResult == 0) // _waitCancelEvent
                     {
-                        if (_namedPipe != null)
+                        _cancelled = true;
+                        // The pipe is checked and written under _syncLock, so the console reader
+                        // thread cannot close it in between.
+                        lock (_syncLock)
                         {
-                            if (_screenRecorderProcessFinished == false)
+                            if (_namedPipe != null)
                             {
-                                // Byte 1 on the pipe asks the recorder to cancel, and byte 2 asks
-                                // it to end normally. Nothing is written once a terminal result
-                                // has arrived, because the pipe is closed by then.
-                                _namedPipe.WriteByte(1);
+                                if (_screenRecorderProcessFinished == false)
+                                {
+                                    // Byte 1 on the pipe asks the recorder to cancel, and byte 2
+                                    // asks it to end normally. Nothing is written once a terminal
+                                    // result has arrived, because the pipe is closed by then.
+                                    _namedPipe.WriteByte(1);
+                                }
                             }
                         }
                     }
                     else if (waitResult == 1) // _waitEndedEvent
                     {
-                        if (_namedPipe != null)
+                        lock (_syncLock)
                         {
-                            if (_screenRecorderProcessFinished == false)
+                            if (_namedPipe != null)
                             {
-                                _namedPipe.WriteByte(2);
+                                if (_screenRecorderProcessFinished == false)
+                                {
+                                    _namedPipe.WriteByte(2);
+                                }
                             }
                         }
                     }
@@ -240,20 +249,23 @@ namespace BRILERO.CYREVOVideoModel
         }
 
         /// <summary>
-        /// Called from both the recorder thread and the console reader thread. Clearing the field
-        /// to null makes a second call do nothing.
+        /// Called from both the recorder thread and the console reader thread, one at a time under
+        /// _syncLock. Clearing the field to null makes a second call do nothing.
         /// </summary>
         private void TerminateReadPipe()
         {
-            if (_namedPipe != null)
+            lock (_syncLock)
             {
-                LogInfo("Closing NamedPipe");
+                if (_namedPipe != null)
+                {
+                    LogInfo("Closing NamedPipe");
 
-                _namedPipe.Close();
-                _namedPipe.Dispose();
-                _namedPipe = null;
+                    _namedPipe.Close();
+                    _namedPipe.Dispose();
+                    _namedPipe = null;
 
-                LogInfo("NamedPipe closed");
+                    LogInfo("NamedPipe closed");
+                }
             }
         }
 
@@ -267,7 +279,7 @@ namespace BRILERO.CYREVOVideoModel
 
             // The server end is created before the process starts, so the child can connect as
             // soon as it runs.
-            _namedPipe = new NamedPipeServerStream(pipeName, PipeDirection.Out);
+            _namedPipe = new NamedPipeServerStream(pipeName, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
             ProcessStartInfo startInfo = new ProcessStartInfo(appPath, commandLine)
             {
@@ -287,8 +299,16 @@ namespace BRILERO.CYREVOVideoModel
             Win32.SetPriorityClass(_screenRecorderProcess.Handle, Win32.REALTIME_PRIORITY_CLASS);
             var newPriorityClass = Win32.GetPriorityClass(_screenRecorderProcess.Handle);
 
-            // Wait for spawned process to attach named pipe - need for ctrl-C handling
-            _namedPipe.WaitForConnection();
+            // Wait for spawned process to attach named pipe - need for ctrl-C handling. A process
+            // that exits before it connects ends the wait with an exception.
+            var connection = _namedPipe.WaitForConnectionAsync();
+            while (!connection.Wait(500))
+            {
+                if (_screenRecorderProcess.HasExited)
+                {
+                    throw new IOException(String.Format("Screen recorder {0} exited with code {1} before connecting to the named pipe", appPath, _screenRecorderProcess.ExitCode));
+                }
+            }
 
             // Output is read on its own thread so that the child never blocks on a full stdout
             // pipe.

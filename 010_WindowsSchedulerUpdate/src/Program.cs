@@ -12,14 +12,13 @@ namespace WindowsSchedulerUpdate
             try
             {
                 // args[1] holds the serialized preferences and args[0] the program to launch;
-                // fewer than two arguments or bad data end silently with no task change.
+                // fewer than two arguments or bad data end with exit code 1 and no task change.
                 preferences = preferences.DeserializeObject(args[1]);
                 UpdateWindowsTaskScheduler(preferences, args[0]);
             }
-                // ReSharper disable EmptyGeneralCatchClause
             catch (Exception)
-                // ReSharper restore EmptyGeneralCatchClause
             {
+                Environment.ExitCode = 1;
             }
         }
 
