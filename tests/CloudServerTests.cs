@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Xml;
 using BRILERO.CYREVOServerInterface;
 using BRILERO.CYREVOVideoModel;
 using CloudServer;
@@ -169,6 +170,16 @@ public class CloudServerTests : IDisposable
             Assert.Equal(new object[] { 0, "" }, read.Skip(3));
             IVideoQueueItem back = uuid.StartsWith("M") ? Decode(read[2]) : Decode(read[1], read[2]);
             Assert.Equal(item.SerializeForIPhone(), back.SerializeForIPhone());
+        }
+
+        // Stored in a video file as ISO-8859-1 bytes, both forms read back with their accents.
+        MovieQueueItem accented = (MovieQueueItem)Next("M00001");
+        accented.movieInfo.name = "Caf\u00e9 Ol\u00e9";
+        foreach (string text in new[] { accented.SerializeForIPhone(), CYREVODeserializeCloudResponse.SerializeItems(accented.CreateMetaData()) })
+        {
+            var document = new XmlDocument();
+            document.Load(new MemoryStream(Encoding.GetEncoding(28591).GetBytes(text)));
+            Assert.Contains("Caf\u00e9 Ol\u00e9", document.InnerText);
         }
     }
 

@@ -51,19 +51,28 @@ public class DeviceServiceTests : IClassFixture<DeviceServiceTests.Fixture>
     /// </summary>
     public class Running : IDisposable
     {
-        public readonly int XmlRpcPort = FreePort();
+        public readonly int XmlRpcPort;
         public readonly int TcpPort = FreePort();
         public readonly Host Service;
         private readonly AppDomain _domain;
 
-        public Running(string root)
+        public Running(string root, int xmlRpcPort = 0)
         {
+            XmlRpcPort = xmlRpcPort == 0 ? FreePort() : xmlRpcPort;
             string config = Path.Combine(root, "service" + XmlRpcPort + ".config");
             File.WriteAllText(config, string.Format("<configuration><appSettings><add key=\"CYREVORootDirectory\" value=\"{0}\" />" +
                 "<add key=\"TCPPort\" value=\"{1}\" /><add key=\"XmlRpcServerPort\" value=\"{2}\" /></appSettings></configuration>", root, TcpPort, XmlRpcPort));
             _domain = AppDomain.CreateDomain("service" + XmlRpcPort, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
             Service = (Host)_domain.CreateInstanceAndUnwrap(typeof(Host).Assembly.FullName, typeof(Host).FullName);
-            Service.Start();
+            try
+            {
+                Service.Start();
+            }
+            catch
+            {
+                AppDomain.Unload(_domain);
+                throw;
+            }
         }
 
         public void Dispose()
@@ -263,6 +272,8 @@ public class DeviceServiceTests : IClassFixture<DeviceServiceTests.Fixture>
             Assert.Equal(new[] { "OK" }, device.ReceiveMessageList());
             device.SendMessageList(new List<string> { "missing.mp4", "0" });
             Assert.Equal(new[] { "FAIL", "FileDoesNotExist" }, device.ReceiveMessageList());
+            device.Close();
+            Assert.Throws<ObjectDisposedException>(() => socket.Available);
         }
         Assert.Contains("AUTH_FAIL", Assert.Throws<Exception>(() => Download(new CYREVOAuth("1001", "wrong", "d"), "new.mp4", local)).Message);
         // The server drops the connection (and restarts its listener) on a name outside the user's folder.
@@ -292,6 +303,12 @@ public class DeviceServiceTests : IClassFixture<DeviceServiceTests.Fixture>
         }
         Assert.Equal(2, publishedFor("1002").Length);
         Assert.Equal(2, publishedFor("1001").Length);
+    }
+
+    [Fact]
+    public void StartFailsWhenItsXmlRpcPortIsTaken()
+    {
+        Assert.ThrowsAny<Exception>(() => new Running(_fixture.Root, _fixture.Running.XmlRpcPort));
     }
 
     [Fact]

@@ -121,7 +121,7 @@ namespace BRILERO.CYREVOServerInterface
 			byte[] data8 = new byte[ms.Length];
 			ms.Seek(0, SeekOrigin.Begin);
 			ms.Read(data8, 0, data8.Length);
-			dataString = Encoding.GetEncoding("us-ascii").GetString(data8, 0, data8.Length);
+			dataString = Encoding.GetEncoding(28591).GetString(data8, 0, data8.Length);
 			
 			// hack to remove cloud circuit messed up character encoding
 			string [] splitSpecifier = {"<?xml version=\"1.0\" encoding=\"iso-8859-1\"?>"};

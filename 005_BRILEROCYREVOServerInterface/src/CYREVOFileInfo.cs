@@ -19,7 +19,7 @@ namespace BRILERO.CYREVOServerInterface
 			FileMetadata = fileMetadata;
 			FileLengthInBytes = fileLengthInBytes;
 			// Fixed 24-hour layout, e.g. 8 Sep 2007 2:39:21 pm becomes "2007-09-08 14:39:21".
-			FileDateTime = fileDateTime.ToString("yyyy-MM-dd HH:mm:ss");
+			FileDateTime = fileDateTime.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 		}
 	}
 }

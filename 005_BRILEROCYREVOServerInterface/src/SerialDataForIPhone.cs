@@ -14,9 +14,9 @@ namespace BRILERO.CYREVOServerInterface
 		
 		internal void InitializeMetadata()
 		{
-			// The header declares us-ascii; escaped text is not re-encoded here, so non-ASCII
-			// characters in values pass through unchanged.
-			_builder.Append("<?xml version=\"1.0\" encoding=\"us-ascii\"?><methodResponse><params><param>");
+			// The header declares iso-8859-1, the code page the metadata is stored in; escaped text
+			// is not re-encoded here, so non-ASCII characters in values pass through unchanged.
+			_builder.Append("<?xml version=\"1.0\" encoding=\"iso-8859-1\"?><methodResponse><params><param>");
 		}
 		internal void FinalizeMetadata()
 		{

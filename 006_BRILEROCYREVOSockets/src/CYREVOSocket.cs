@@ -151,7 +151,7 @@ namespace BRILERO.CYREVOSockets
         #endregion
 
         /// <summary>
-        /// Shut down and disconnect the socket, if it's not closed already.
+        /// Shut down and disconnect the socket, if it's not closed already, then close it.
         /// </summary>
         public void Close()
         {
@@ -160,13 +160,14 @@ namespace BRILERO.CYREVOSockets
                 // Shutdown throws if the socket is already closed or was never connected. The
                 // empty catch lets Close be called again safely.
                 _socket.Shutdown(SocketShutdown.Both); 
-                // Disconnect(true) leaves the socket open for reuse; it does not release the
-                // handle the way Close does.
+                // Disconnect(true) leaves the socket open for reuse; Close below releases the
+                // handle.
                 _socket.Disconnect(true); 
             }
             catch (Exception)
             {
             }
+            _socket.Close();
         }
 
         /// <summary>

@@ -74,7 +74,8 @@ namespace BRILERO.CYREVOSockets
                     // thread.
                     _listenSocket.Listen(1);
 
-                    while (true)
+                    // Ends after the request being served when Terminate has been called meanwhile.
+                    while (_running)
                     {
                         Socket dataSocket = _listenSocket.Accept();
                         _sendSocket = dataSocket;

@@ -24,11 +24,14 @@ namespace CYREVODeviceService
         private CYREVOXmlRpcListener _xmlRpcListener;        
         private Timer _timer;
         private bool _started;
+        private object _lock = new object();
         private System.ComponentModel.IContainer components = null;
 
         public DeviceService()
         {
             InitializeComponent();
+            // Made here too, so an address change before OnStart can log.
+            appLogger = Logger.InitializeLogging();
             // 60000 ms is one minute. The timer stays stopped until OnStart has published the
             // service once.
             _timer = new Timer(60000);
@@ -44,13 +47,24 @@ namespace CYREVODeviceService
             string[] args = new string[1];
             appLogger.Info(string.Format("NetworkAddress Changed event is fired.", args));
             // A full stop and start is done only while the service is running and has created its
-            // DNS service; the start receives a one-element array holding null.
-            if (_started && _bonjour != null)
+            // DNS service; the start receives a one-element array holding null. It runs under
+            // _lock, so the timer cannot republish halfway through.
+            lock (_lock)
             {
-                appLogger.Info(string.Format("NetworkAddress Changed event - checking if loop.", args));
-                OnStop();
-                OnStart(args);
-                appLogger.Info(string.Format("NetworkAddress Changed event - after publishing service.", args));
+                if (_started && _bonjour != null)
+                {
+                    appLogger.Info(string.Format("NetworkAddress Changed event - checking if loop.", args));
+                    OnStop();
+                    try
+                    {
+                        OnStart(args);
+                    }
+                    catch (Exception)
+                    {
+                        // OnStart has logged the failure and stopped what had started.
+                    }
+                    appLogger.Info(string.Format("NetworkAddress Changed event - after publishing service.", args));
+                }
             }
         }      
 
@@ -83,9 +97,10 @@ namespace CYREVODeviceService
             catch (Exception exc)
             {
                 appLogger.Error("OnStart EXCEPTION", exc);
-                // The exception is not rethrown, so the service control manager still sees the
-                // service as started.
+                // Rethrown after the teardown, so the service control manager sees the start
+                // fail.
                 OnStop();
+                throw;
             }
         }
 
@@ -120,9 +135,12 @@ namespace CYREVODeviceService
 
         private void _timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (_started && _bonjour != null)
+            lock (_lock)
             {
-                _bonjour.PublishService();          
+                if (_started && _bonjour != null)
+                {
+                    _bonjour.PublishService();          
+                }
             }
         }
 
@@ -147,6 +165,8 @@ namespace CYREVODeviceService
         private void InitializeComponent()
         {
             this.ServiceName = "Service1";
+            // Without it OnShutdown is never called.
+            this.CanShutdown = true;
 
         }
     }

@@ -128,6 +128,7 @@ namespace CYREVODeviceService
                     // because you do not need a saved state collection.
                     myAssemblyInstaller.Uninstall(null);
                 }
+                ctl.Close();
             }
         }
 

@@ -59,7 +59,8 @@ namespace CYREVODeviceServices
         /// <summary>
         /// Can be called again to pick up new user directories; only users not already in
         /// _cyrevoPublishList are registered. Returns false if any registration throws, and users
-        /// registered before the failure stay in the list.
+        /// registered before the failure, with the failed user's XML-RPC registration, stay in the
+        /// list.
         /// </summary>
         public bool PublishService()
         {
@@ -86,6 +87,9 @@ namespace CYREVODeviceServices
                     // "1001" give "Svc-1001". The port is cast to ushort, so values above 65535
                     // wrap.
                     publishService.PublishServiceCYREVOXmlRpc = _service.Register(0, 0, publishName, _xmlRpcServiceType, null, null, (ushort)_xmlRpcPort, null, _eventManager);
+                    // Listed as soon as one registration stands, so StopPublish stops it even if
+                    // the transfer registration below throws.
+                    _cyrevoPublishList.Add(publishService);
 
                     publishName = string.Format("{0}-{1}", _xferName, user);
                     if (_firstTime)
@@ -96,8 +100,6 @@ namespace CYREVODeviceServices
                     // The transfer service is advertised with the same service type as the XML-RPC
                     // one and differs only by name and port.
                     publishService.PublishServiceCYREVOXfer = _service.Register(0, 0, publishName, _xmlRpcServiceType, null, null, (ushort)_xferPort, null, _eventManager);
-
-                    _cyrevoPublishList.Add(publishService);
                 }
 
                 result = true;
